@@ -9,9 +9,10 @@ using System.Text;
 using System.Threading;
 using talnenia.Common;
 using talnenia.InstallerCommon;
-using InstallerUI;
+using InstallerWindow = Bootstrap.MainWindow_NUP;
 using Microsoft.Win32;
 using talnenia.Controller;
+using STDHash;
 using MessageBox = System.Windows.MessageBox;
 
 namespace Bootstrap

@@ -16,13 +16,13 @@ using System.Resources;
 using System.Windows.Threading;
 using System.Reflection;
 using Bootstrap.Properties;
-using STDLibrary;
 using System.Management;
 using STDHash;
 
 namespace Bootstrap
 {
-    using InstallerCommon;
+    using talnenia.InstallerCommon;
+    using InstallerCommon = talnenia.InstallerCommon;
     using talnenia.Controller;
 
     /// <summary>
@@ -671,12 +671,12 @@ namespace Bootstrap
             // existing file.
             if (log == true && logfile != null)
             {
-                Command.LoggingEnabled = log;
+                Command.Log = log;
                 Command.LogFile = logfile;
             }
             else if (log == true)
             {
-                Command.LoggingEnabled = log;
+                Command.Log = log;
             }
 
             if (Command.Brand.ShortName == "DEFAULT")
@@ -1088,7 +1088,7 @@ namespace Bootstrap
                 CleanupPlugin = new BootstrapPlugin("Cleanup");
 
                 //Audit Main Products First
-                List<Cleanup.Product> Products = CleanupPlugin.invoke_Cleanup_auditSystem(false);
+                List<InstallProduct> Products = CleanupPlugin.invoke_Cleanup_auditSystem(false);
                 // An empty audit still goes on to the fresh install flow below.
                 if (Products.Count == 0)
                 {
@@ -1096,7 +1096,7 @@ namespace Bootstrap
                 }
                 else
                 {
-                    foreach (Cleanup.Product Product in Products)
+                    foreach (InstallProduct Product in Products)
                     {
                         UpdateInfoBox(String.Format("Detected Installation: {0} v{1}", Product.Name, Product.Version.ToString()));
 
