@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 using Microsoft.Win32;
 
@@ -80,7 +79,7 @@ namespace talnenia.InstallerCommon
         /// </summary>
         public string GetString(string key)
         {
-            string text = PluginType.GetField(key, BindingFlags.Instance | BindingFlags.Public)?.GetValue(LocaleControl) as string;
+            string text = PluginType.GetField(key)?.GetValue(LocaleControl) as string;
             if (text == null)
             {
                 return null;
