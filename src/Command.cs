@@ -333,8 +333,8 @@ namespace Bootstrap
         // Get the language
         if (!String.IsNullOrEmpty(P.Value))
         {
-          // Locale is loaded here only when -language has a value. Otherwise it stays null unless
-          // Activate_Plugins later loads one for an installed product's language.
+          // Locale is loaded here only when -language has a value. Otherwise the start loads the
+          // current language's locale.
           LanguageCode = P.Value;
           InitializeLocale();
         }

@@ -94,13 +94,10 @@ namespace Bootstrap
             uninstallCallback = callback;
         }
 
-        /// <summary>
-        /// Without a locale the XAML's own texts stay.
-        /// </summary>
         public void InitializeLocale(Locale locale)
         {
             this.locale = locale;
-            locale?.AddReplacement("ProductName", Command.ProductName);
+            locale.AddReplacement("ProductName", Command.ProductName);
         }
 
         public void InitializeUI()
@@ -226,10 +223,7 @@ namespace Bootstrap
         {
             ShowScreen(InstallScreen4);
             closeButton.Visibility = Visibility.Hidden;
-            if (locale != null)
-            {
-                InstallProgressDetail.Text = locale.GetString("ProgressInstallPreparing");
-            }
+            InstallProgressDetail.Text = locale.GetString("ProgressInstallPreparing");
 
             string installFolder = InstallFolder;
             Task.Factory.StartNew(() => installCallback(false, installFolder, null));
@@ -239,10 +233,7 @@ namespace Bootstrap
         {
             ShowScreen(UpgradeScreen2);
             closeButton.Visibility = Visibility.Hidden;
-            if (locale != null)
-            {
-                UpgradeProgressDetail.Text = locale.GetString("ProgressUpgradePreparing");
-            }
+            UpgradeProgressDetail.Text = locale.GetString("ProgressUpgradePreparing");
 
             Task.Factory.StartNew(() => upgradeCallback(!thisBrandInstalled));
         }
@@ -266,7 +257,7 @@ namespace Bootstrap
                 }
                 else
                 {
-                    MessageBox.Show(locale?.GetString("Root_Drive_Deny") ?? (string)FindResource("Root_Drive_Deny"));
+                    MessageBox.Show(locale.GetString("Root_Drive_Deny"));
                 }
             }
         }

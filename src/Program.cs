@@ -15,6 +15,11 @@ namespace Bootstrap
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(BootstrapPlugin.PluginResolveHandler);
             Application application = new Application();
             Command command = new Command(args);
+            if (Command.Locale == null)
+            {
+                Command.InitializeLocale();
+            }
+
             if (args.Length == 0)
             {
                 // DisplayWindow exits the process itself when it shows no window.
