@@ -155,15 +155,15 @@ namespace talnenia.InstallerCommon
                     using (RegistryKey key = uninstall.OpenSubKey(keyName))
                     {
                         string displayName = key?.GetValue("DisplayName") as string;
-                        bool isProduct = Brand.Products.All.Any(product => product.Name == keyName);
-                        if (key == null || (!isProduct && !ConflictingProducts.Contains(displayName)))
+                        Brand.Product product = Brand.Products.All.FirstOrDefault(p => string.Equals(p.Name, keyName, StringComparison.OrdinalIgnoreCase));
+                        if (key == null || (product == null && !ConflictingProducts.Contains(displayName)))
                         {
                             continue;
                         }
 
                         audit.DetectedProducts.Add(new InstallProduct
                         {
-                            Name = isProduct ? keyName : displayName,
+                            Name = product?.Name ?? displayName,
                             DisplayName = displayName,
                             Version = new ProductVersion(key.GetValue("DisplayVersion") as string),
                             RegistryXML = new XElement("Registry", new XAttribute("Key", key.Name),
