@@ -101,7 +101,7 @@ namespace Bootstrap {
                 }
             }
 			
-			if (!Loaded) {
+			if (item == null) {
 				item = load_PluginFromPluginFiles( basename);
 				Loaded = true;
 			}
@@ -148,13 +148,12 @@ namespace Bootstrap {
             if (string.IsNullOrEmpty(_language)) {
                 try {
                     string locKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
-                    // Opening with write access throws without sufficient rights, and a missing
-                    // Uninstall key makes GetValue throw. Both are swallowed, which also skips the
-                    // vendor keys below.
-                    RegistryKey lclkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(locKey, true);
+                    // The keys are opened for reading only. A missing Uninstall key makes GetValue
+                    // throw, which is swallowed and also skips the vendor keys below.
+                    RegistryKey lclkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(locKey);
                     Command.LanguageCode = lclkey.GetValue("InstallLanguage")?.ToString();
 
-                    lclkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(@"Software\Phoenix360", true);
+                    lclkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(@"Software\Phoenix360");
                     if (lclkey != null) {
                         _locale.RegistryCode = lclkey.GetValue("Locale")?.ToString();
                     }
@@ -162,7 +161,7 @@ namespace Bootstrap {
 
                     // This key is read after the previous one, so its Locale wins when both are
                     // present.
-                    lclkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(@"Software\talnenia technologies", true);
+                    lclkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(@"Software\talnenia technologies");
                     if (lclkey != null) {
                         _locale.RegistryCode = lclkey.GetValue("Locale")?.ToString();
                     }

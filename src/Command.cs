@@ -492,7 +492,7 @@ namespace Bootstrap
       string registryKey = @"Software\talnenia technologies\entinf\" + Brand.ProductID;
       using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
       {
-        var entinfKey = baseKey.OpenSubKey(registryKey, true);
+        var entinfKey = baseKey.OpenSubKey(registryKey);
         if (entinfKey == null)
         {
           AppendToLog(string.Format("This Brand {0} Not Detected As Installed", Brand.ShortName));
@@ -894,7 +894,7 @@ namespace Bootstrap
 
           using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
           {
-            using (var registryKey = baseKey.OpenSubKey(_Entinf, true))
+            using (var registryKey = baseKey.OpenSubKey(_Entinf))
             {
               try
               {
@@ -1324,14 +1324,14 @@ namespace Bootstrap
     }
 
     /// <summary>
-    /// For example, StartDelay 30 writes "timeout /T 30 /nobreak" before the start line. The file
-    /// name is relative, so the batch goes to the current working directory.
+    /// For example, StartDelay 30 writes "timeout /T 30 /nobreak" before the start line. The
+    /// batch is written afresh in the temp folder.
     /// </summary>
     private static void LaunchDelayed(string executable)
     {
-      const string filename = "delaylaunch.bat";
+      string filename = Path.Combine(Path.GetTempPath(), "delaylaunch.bat");
 
-      using (var File = System.IO.File.AppendText(filename))
+      using (var File = System.IO.File.CreateText(filename))
       {
         File.WriteLine(string.Format("timeout /T {0} /nobreak", StartDelay));
         // The empty quoted title is needed because start takes the first quoted argument as the
@@ -1341,7 +1341,7 @@ namespace Bootstrap
 
       System.Diagnostics.ProcessStartInfo Info = new System.Diagnostics.ProcessStartInfo();
       // cmd deletes the batch after running it, so the installer can exit while the delay runs.
-      Info.Arguments = "/C " + filename + " & Del " + filename;
+      Info.Arguments = "/C \"\"" + filename + "\" & Del \"" + filename + "\"\"";
       Info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
       Info.CreateNoWindow = true;
       Info.FileName = "cmd.exe";
@@ -1404,9 +1404,8 @@ namespace Bootstrap
     {
       FileInfo Info = new FileInfo(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
-      string batFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "PidDel.bat");
-      using (var File = System.IO.File.AppendText(batFilePath))
+      string batFilePath = Path.Combine(Path.GetTempPath(), "PidDel.bat");
+      using (var File = System.IO.File.CreateText(batFilePath))
       {
         // The wait loop polls until this process has exited. Tasklist prints an "INFO:" line,
         // which is the only line with a colon, only when no process has this PID. So find sets
@@ -1450,7 +1449,7 @@ namespace Bootstrap
       }
 
       System.Diagnostics.ProcessStartInfo Info2 = new System.Diagnostics.ProcessStartInfo();
-      Info2.Arguments = "/C " + batFilePath + " & Del " + batFilePath;
+      Info2.Arguments = "/C \"\"" + batFilePath + "\" & Del \"" + batFilePath + "\"\"";
       Info2.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
       Info2.CreateNoWindow = true;
       Info2.FileName = "cmd.exe";

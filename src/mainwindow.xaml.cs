@@ -37,7 +37,8 @@ namespace Bootstrap
         /// </summary>
         int VerboseDisplay = 4;
         /// <summary>
-        /// Events at this debug level or above are also appended to the log.
+        /// Events at this debug level or above are appended to the log. UpdateInfoBox already logs
+        /// every line it shows.
         /// </summary>
         int VerboseLog = 6;
         readonly System.Windows.Threading.Dispatcher _uiDispatcher;
@@ -84,7 +85,7 @@ namespace Bootstrap
         	{
            	    UpdateInfoBox(e.Text);
         	}
-            if (e.DebugLevel >= VerboseLog)
+            else if (e.DebugLevel >= VerboseLog)
             {
                 Command.AppendToLog(e.Text);
             }
@@ -790,6 +791,7 @@ namespace Bootstrap
 
             InstallScreen1.Visibility = Visibility.Collapsed;
             InstallScreen2.Visibility = Visibility.Collapsed;
+            InstallScreen3.Visibility = Visibility.Collapsed;
             InstallScreen4.Visibility = Visibility.Collapsed;
             InstallScreen5.Visibility = Visibility.Collapsed;
             UninstallScreen2.Visibility = Visibility.Collapsed;
@@ -885,7 +887,7 @@ namespace Bootstrap
         private void InitializeTalneniaUpgradeScreen2(object sender, RoutedEventArgs e)
         {
             lastScreenVisited = 9;
-            InstallProgressDetail.Text = Command.Locale.GetString("ProgressUpgradePreparing");
+            UpgradeProgressDetail.Text = Command.Locale.GetString("ProgressUpgradePreparing");
 
             UpgradeScreen1.Visibility = Visibility.Collapsed;
             UpgradeScreen2.Visibility = Visibility.Visible;
@@ -1419,7 +1421,8 @@ namespace Bootstrap
 
         private void NukeButtonClick(object sender, RoutedEventArgs e)
         {
-            Task.Factory.StartNew(() => Activate_Plugins());
+            // Activate_Plugins sets the window's controls, so it runs on the UI thread.
+            Activate_Plugins();
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
