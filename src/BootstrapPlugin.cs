@@ -84,7 +84,7 @@ namespace Bootstrap {
         }
 
         private System.Reflection.Module InitializePluginBasicTypeModule(String basename, String controltype = null) {
-            System.Reflection.Assembly[] aa = System.AppDomain.CurrentDomain.GetAssemblies();
+            System.Reflection.Assembly[] assemblies = System.AppDomain.CurrentDomain.GetAssemblies();
 
             System.Reflection.Assembly item = null;
 
@@ -94,7 +94,7 @@ namespace Bootstrap {
 
             // An assembly that is already loaded is reused, matched by its module file name, e.g.
             // "Locale_de.dll".
-            foreach (System.Reflection.Assembly asm in aa) {
+            foreach (System.Reflection.Assembly asm in assemblies) {
                 if (asm.ManifestModule.ScopeName == basename + ".dll") {
                     item = asm;
                     Loaded = true;
@@ -267,7 +267,7 @@ namespace Bootstrap {
             byte[] ret;
             using (FileStream fs = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                 ret = new byte[fs.Length];
-                fs.Read(ret, 0, (int)ret.Length);
+                fs.Read(ret, 0, ret.Length);
                 fs.Close();
             }
             return ret;
