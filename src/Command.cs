@@ -869,9 +869,7 @@ namespace Bootstrap
       {
         try
         {
-          var UltimateDefenseCompanyName = TalneniaFolderPaths.CompanyNameFolder;
-
-          string _Entinf = @"Software\" + UltimateDefenseCompanyName + @"\entinf"
+          string _Entinf = @"Software\" + TalneniaFolderPaths.CompanyNameFolder + @"\entinf"
                            + @"\" + Brand.ProductID;
 
           if (previousVersion == "")

@@ -206,8 +206,7 @@ namespace Bootstrap
                             }
 
                             //This path seems to work
-                            string key = null;
-                            key = Command.Locale.GetString(prefix);
+                            string key = Command.Locale.GetString(prefix);
                             // This reduces to: the key has a non-empty value and no hyperlink run
                             // was localized. Setting Text replaces every inline, so doing it after
                             // a run override would discard that override and the hyperlinks with
@@ -224,8 +223,7 @@ namespace Bootstrap
                         //Send the class with the text overwrite method
                         if(((Button)obj).Content != null)
                         {
-                            string key = null;
-                            key = Command.Locale.GetString(prefix);
+                            string key = Command.Locale.GetString(prefix);
 
                             // Content is replaced when the key has a non-empty value. A missing
                             // key leaves non-empty content as it is, and an empty value never
@@ -242,8 +240,7 @@ namespace Bootstrap
                     case "CheckBox":
                         if(((CheckBox)obj).Content != null)
                         {
-                            string key = null;
-                            key = Command.Locale.GetString(prefix);
+                            string key = Command.Locale.GetString(prefix);
                             // When the content is a TextBlock, only its text is replaced, so the
                             // TextBlock and its formatting stay in place.
                             if(!(key == null && ((CheckBox)obj).Content.ToString().Length > 0) &&
@@ -899,7 +896,6 @@ namespace Bootstrap
 
             Control C = new Control();
             C.ControlEvent += (Csender, Ce) => ControlEventTalneniaUpgradeCallback(Csender, Ce);
-            var installFolder = BrowseFolderTextBlock.Text;
             Task.Factory.StartNew(() => C.Upgrade(false));
         }
         private void InitializeTalneniaUpgradeScreen3(bool skipChromeOffer = false)
